@@ -55,7 +55,7 @@ namespace CalmeVan.DriveWard
         static volatile bool stdinControlled = false;
         static readonly Guid IID_IDXGIFactory1 = new Guid("770aae78-f26f-4dba-a829-253c83d1b387");
 
-        sealed partial class PresenterState
+        sealed partial class PresenterSession
         {
             public int mode;
             public int sharpenMode;
@@ -452,7 +452,7 @@ namespace CalmeVan.DriveWard
                                 lastStatsPresentCount = stats.PresentCount;
                             }
                         }
-                        else if (statsHr == unchecked((int)0x887A000A))   // DXGI_ERROR_FRAME_STATISTICS_DISJOINT
+                        else if (statsHr == unchecked((int)0x887A000B))   // DXGI_ERROR_FRAME_STATISTICS_DISJOINT
                         {
                             frameStatsDisjoint++;
                         }

@@ -98,6 +98,33 @@ namespace CalmeVan.DriveWard
 
     public struct SrvDesc { public uint Format, ViewDimension, MostDetailedMip, MipLevels; }
 
+    public struct SwapChainDesc1
+    {
+        public uint Width, Height, Format;
+        public int Stereo;
+        public uint SampleCount, SampleQuality, BufferUsage, BufferCount, Scaling, SwapEffect, AlphaMode, Flags;
+    }
+
+    public struct Tex2DDesc
+    {
+        public uint Width, Height, MipLevels, ArraySize, Format, SampleCount, SampleQuality;
+        public uint Usage, BindFlags, CPUAccessFlags, MiscFlags;
+    }
+
+    public struct Viewport { public float X, Y, W, H, MinZ, MaxZ; }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct WNDCLASSEX
+    {
+        public int cbSize;
+        public uint style;
+        public IntPtr lpfnWndProc;
+        public int cbClsExtra, cbWndExtra;
+        public IntPtr hInstance, hIcon, hCursor, hbrBackground;
+        public string lpszMenuName, lpszClassName;
+        public IntPtr hIconSm;
+    }
+
     internal static partial class Program
     {
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
@@ -105,6 +132,9 @@ namespace CalmeVan.DriveWard
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         private delegate int EnumAdapters1Fn(IntPtr self, uint index, out IntPtr adapter);
+
+        // DXGI_FORMAT_R16G16B16A16_FLOAT, D3D11_USAGE_STAGING, D3D11_CPU_ACCESS_READ and D3D11_MAP_READ.
+        const uint DXGI_R16G16B16A16_FLOAT = 10, D3D11_USAGE_STAGING = 3, D3D11_CPU_ACCESS_READ = 0x20000, D3D11_MAP_READ = 1;
 
         private sealed partial class PresenterSession
         {

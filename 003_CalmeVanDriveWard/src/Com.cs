@@ -104,6 +104,12 @@ namespace CalmeVan.DriveWard
         public static readonly Guid IID_IDirect3DDxgiInterfaceAccess =
             new Guid("a9b3d012-3df2-4ee3-b8d1-8695f457d3c1");
 
+        /// <summary>
+        /// Vtable slots named where the literal calls beside them use the same number:
+        /// ID3D11DeviceContext::PSSetShader and ID3D11Device::CreateTexture2D.
+        /// </summary>
+        public const int PSSetShader = 9, CreateTexture2D = 5;
+
         // ---- signatures (all vtable methods are stdcall) ----
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)] public delegate int QueryInterfaceFn(IntPtr self, ref Guid iid, out IntPtr obj);

@@ -14,6 +14,18 @@ namespace CalmeVan.DriveWard
         [STAThread]
         private static unsafe int Main(string[] args)
         {
+            // --list-adapters=1 prints every adapter with its outputs and needs no window.
+            if (Arg(args, "list-adapters", "0") == "1") return ListAdapters();
+            return new PresenterSession { args = args }.Run();
+        }
+
+        sealed partial class PresenterSession
+        {
+        /// <summary>
+        /// The presenter's startup body and frame loop, working on the session's fields.
+        /// </summary>
+        public unsafe int Run()
+        {
             // The performance counter frequency converts QPC values to milliseconds here and in
             // the scanout statistics.
             Win.QueryPerformanceFrequency(out qpf);
@@ -30,7 +42,7 @@ namespace CalmeVan.DriveWard
                 return Fail("UNSUPPORTED", "target window handle is not a window", 3);
             string mode = Arg(args, "mode", "bicubic");
             string sharpen = Arg(args, "sharpen", "none");
-            if (!Modes.TryGetValue(mode, out modeValue))
+            if (!Modes.TryGetValue(mode, out this.mode))
                 return Fail("UNSUPPORTED", "unknown mode " + mode, 3);
             if (!Sharpeners.TryGetValue(sharpen, out sharpenMode))
                 return Fail("UNSUPPORTED", "unknown sharpener " + sharpen, 3);
@@ -129,7 +141,7 @@ namespace CalmeVan.DriveWard
             // The window procedure delegate is kept in a field. The garbage collector then cannot
             // collect it while Windows still holds the function pointer taken from it. WM_CLOSE
             // only sets the stop flag, and the loop handles the shutdown.
-            keepAliveProc = (h, m, w, l) => { if (m == 0x0010 /*WM_CLOSE*/) { stopRequested = true; return IntPtr.Zero; } return Win.DefWindowProcW(h, m, w, l); };
+            keepAliveProc = WndProc;
             WNDCLASSEX wc = new WNDCLASSEX();
             wc.cbSize = Marshal.SizeOf(typeof(WNDCLASSEX));
             wc.style = 0;
@@ -154,9 +166,15 @@ namespace CalmeVan.DriveWard
             // These are feature levels 11_1 and 11_0, tried in that order.
             uint[] levels = new uint[] { 0xb100, 0xb000 };
             uint created;
+            // --adapter-luid= picks the adapter; an explicit adapter takes driver type UNKNOWN (0).
+            string wantLuid = Arg(args, "adapter-luid", "");
+            IntPtr chosenAdapter = wantLuid.Length > 0 ? FindAdapter(wantLuid) : IntPtr.Zero;
+            if (wantLuid.Length > 0 && chosenAdapter == IntPtr.Zero)
+                return Fail("UNSUPPORTED", "no adapter with luid " + wantLuid, 3);
             // Hardware driver, BGRA support.
-            hr = Win.D3D11CreateDevice(IntPtr.Zero, 1, IntPtr.Zero, 0x20,
+            hr = Win.D3D11CreateDevice(chosenAdapter, chosenAdapter == IntPtr.Zero ? 1u : 0u, IntPtr.Zero, 0x20,
                 levels, (uint)levels.Length, 7, out dev, out created, out ctx);
+            Com.Release(chosenAdapter);
             if (hr < 0) return Fail("UNSUPPORTED", "D3D11CreateDevice " + (uint)hr, 3);
             IntPtr dxgiDevice = Com.Query(dev, Com.IID_IDXGIDevice);
             if (dxgiDevice == IntPtr.Zero) return Fail("UNSUPPORTED", "IDXGIDevice unavailable", 3);
@@ -172,32 +190,16 @@ namespace CalmeVan.DriveWard
             float outputMaxNits = 0f;
             bool hdrOutput = false;
             string hdrArg = Arg(args, "hdr", "auto");
-            var enumOutputs = Com.Fn<Com.EnumOutputsFn>(adapter, 7);
             IntPtr desc1Buf = Marshal.AllocHGlobal(256);
-            for (uint oi = 0; oi < 16; oi++) {
-                IntPtr output;
-                if (enumOutputs(adapter, oi, out output) < 0 || output == IntPtr.Zero) break;
-                IntPtr output6 = Com.Query(output, Com.IID_IDXGIOutput6);
-                if (output6 != IntPtr.Zero) {
-                    // The description buffer is zeroed before each output, so fields from the
-                    // previous output cannot leak into this one.
-                    for (int z = 0; z < 256; z++) Marshal.WriteByte(desc1Buf, z, 0);
-                    if (Com.Fn<Com.GetOutputDesc1Fn>(output6, 27)(output6, desc1Buf) >= 0) {
-                        // The DXGI_OUTPUT_DESC1 fields are read by byte offset. Only the output
-                        // whose monitor matches the presenter's monitor supplies the colour space,
-                        // the bit depth and the peak luminance.
-                        IntPtr hMon = Marshal.ReadIntPtr(desc1Buf, 88);
-                        if (hMon == monitor) {
-                            outputBits = (uint)Marshal.ReadInt32(desc1Buf, 96);
-                            outputColorSpace = (uint)Marshal.ReadInt32(desc1Buf, 100);
-                            // MaxLuminance is a float stored in those 4 bytes, so its bits are
-                            // reinterpreted, not converted.
-                            outputMaxNits = BitConverter.ToSingle(BitConverter.GetBytes(Marshal.ReadInt32(desc1Buf, 136)), 0);
-                        }
-                    }
-                    Com.Release(output6);
-                }
-                Com.Release(output);
+            // The DXGI_OUTPUT_DESC1 fields are read by byte offset. Only the output whose monitor
+            // matches the presenter's monitor supplies the colour space, the bit depth and the
+            // peak luminance.
+            if (FindMonitorOutput(adapter, monitor, desc1Buf)) {
+                outputBits = (uint)Marshal.ReadInt32(desc1Buf, 96);
+                outputColorSpace = (uint)Marshal.ReadInt32(desc1Buf, 100);
+                // MaxLuminance is a float stored in those 4 bytes, so its bits are
+                // reinterpreted, not converted.
+                outputMaxNits = BitConverter.ToSingle(BitConverter.GetBytes(Marshal.ReadInt32(desc1Buf, 140)), 0);
             }
             Marshal.FreeHGlobal(desc1Buf);
             // --hdr=1 forces the HDR path, --hdr=0 disables it, and any other value follows the
@@ -286,6 +288,12 @@ namespace CalmeVan.DriveWard
             IntPtr motionVoteBlob = Compile("PSMotionVote", "ps_5_0", out compileError);
             if (motionVoteBlob == IntPtr.Zero) return Fail("UNSUPPORTED", "PSMotionVote compile: " + compileError, 3);
             createPs(dev, Com.Fn<Com.BlobPtrFn>(motionVoteBlob, 3)(motionVoteBlob), Com.Fn<Com.BlobSizeFn>(motionVoteBlob, 4)(motionVoteBlob), IntPtr.Zero, out psMotionVote);
+            IntPtr motionAltBlob = Compile("PSMotionAlt", "ps_5_0", out compileError);
+            if (motionAltBlob == IntPtr.Zero) return Fail("UNSUPPORTED", "PSMotionAlt compile: " + compileError, 3);
+            createPs(dev, Com.Fn<Com.BlobPtrFn>(motionAltBlob, 3)(motionAltBlob), Com.Fn<Com.BlobSizeFn>(motionAltBlob, 4)(motionAltBlob), IntPtr.Zero, out psMotionAlt);
+            IntPtr priorBlob = Compile("PSPrior", "ps_5_0", out compileError);
+            if (priorBlob == IntPtr.Zero) return Fail("UNSUPPORTED", "PSPrior compile: " + compileError, 3);
+            createPs(dev, Com.Fn<Com.BlobPtrFn>(priorBlob, 3)(priorBlob), Com.Fn<Com.BlobSizeFn>(priorBlob, 4)(priorBlob), IntPtr.Zero, out psPrior);
             IntPtr quarterBlob = Compile("PSQuarter", "ps_5_0", out compileError);
             if (quarterBlob == IntPtr.Zero) return Fail("UNSUPPORTED", "PSQuarter compile: " + compileError, 3);
             createPs(dev, Com.Fn<Com.BlobPtrFn>(quarterBlob, 3)(quarterBlob), Com.Fn<Com.BlobSizeFn>(quarterBlob, 4)(quarterBlob), IntPtr.Zero, out psQuarter);
@@ -321,7 +329,7 @@ namespace CalmeVan.DriveWard
             int blendHr = Com.Fn<Com.CreateBlendStateFn>(dev, 20)(dev, ref blendDesc, out blendState);
             overlayBitmap = new Bitmap(1100, 64, PixelFormat.Format32bppArgb);
             overlayFont = new Font("Consolas", 18f, FontStyle.Bold, GraphicsUnit.Pixel);
-            Action<string> drawOverlay = DrawOverlayText;
+            Action<string> drawOverlay = RenderOverlay;
             drawOverlay("DRIVEWARD native output");
 
             createVs(dev, Com.Fn<Com.BlobPtrFn>(vsBlob, 3)(vsBlob), Com.Fn<Com.BlobSizeFn>(vsBlob, 4)(vsBlob), IntPtr.Zero, out vs);
@@ -435,10 +443,15 @@ namespace CalmeVan.DriveWard
             staticRtv = new IntPtr[2];
             staticSrv = new IntPtr[2];
             staticIdx = 0;
+            IntPtr[] priorTex = new IntPtr[2];
+            priorRtv = new IntPtr[2];
+            priorSrv = new IntPtr[2];
+            priorIdx = 0;
             motionW = 0; motionH = 0;
             IntPtr qPrevTex = IntPtr.Zero; qPrevRtv = IntPtr.Zero; qPrevSrv = IntPtr.Zero;
             IntPtr qCurTex = IntPtr.Zero; qCurRtv = IntPtr.Zero; qCurSrv = IntPtr.Zero;
             coarseTex = IntPtr.Zero; coarseRtv = IntPtr.Zero; coarseSrv = IntPtr.Zero;
+            IntPtr coarseAltTex = IntPtr.Zero; coarseAltRtv = IntPtr.Zero; coarseAltSrv = IntPtr.Zero;
             IntPtr lumaPrevTex = IntPtr.Zero; lumaPrevRtv = IntPtr.Zero; lumaPrevSrv = IntPtr.Zero;
             IntPtr lumaCurTex = IntPtr.Zero; lumaCurRtv = IntPtr.Zero; lumaCurSrv = IntPtr.Zero;
             qW = 0; qH = 0; coarseW = 0; coarseH = 0;
@@ -601,10 +614,10 @@ namespace CalmeVan.DriveWard
             getFrameStats = Com.Fn<Com.GetFrameStatisticsFn>(swap, 16);
             presentFrame = PresentFrame;
             runPass = RunPass;
-            Action estimateMotion = EstimateMotion;
-            runSynth = RunSynth;
-            Action<int, int> dumpPairFrames = DumpPairFrames;
-            Func<bool> serviceSlot = PresentDueSlot;
+            Action estimateMotion = RunMotionPasses;
+            runSynth = Synthesize;
+            Action<int, int> dumpPairFrames = DumpPair;
+            Func<bool> serviceSlot = RenderNextSlot;
 
             try {
                 while (!stopRequested) {
@@ -619,7 +632,7 @@ namespace CalmeVan.DriveWard
                     // Commands from the control channel
                     if (pendingMode != null) {
                         int newMode;
-                        if (Modes.TryGetValue(pendingMode, out newMode)) { modeValue = newMode; mode = pendingMode; }
+                        if (Modes.TryGetValue(pendingMode, out newMode)) { this.mode = newMode; mode = pendingMode; }
                         pendingMode = null;
                     }
                     if (pendingSharpen != null) {
@@ -745,8 +758,9 @@ namespace CalmeVan.DriveWard
                             srcSrv, srcTex, prevSrv, prevTex, genSrv, genRtv, genTex,
                             motionSrv, motionRtv, motionTex, voteSrv, voteRtv, voteTex, vote2Srv, vote2Rtv, vote2Tex,
                             staticSrv[0], staticRtv[0], staticTex[0], staticSrv[1], staticRtv[1], staticTex[1],
+                            priorSrv[0], priorRtv[0], priorTex[0], priorSrv[1], priorRtv[1], priorTex[1],
                             qPrevSrv, qPrevRtv, qPrevTex, qCurSrv, qCurRtv, qCurTex,
-                            coarseSrv, coarseRtv, coarseTex,
+                            coarseSrv, coarseRtv, coarseTex, coarseAltSrv, coarseAltRtv, coarseAltTex,
                             lumaPrevSrv, lumaPrevRtv, lumaPrevTex, lumaCurSrv, lumaCurRtv, lumaCurTex })
                             Com.Release(old);
                         srcSrv = IntPtr.Zero; srcTex = IntPtr.Zero;
@@ -758,6 +772,7 @@ namespace CalmeVan.DriveWard
                         qPrevSrv = IntPtr.Zero; qPrevRtv = IntPtr.Zero; qPrevTex = IntPtr.Zero;
                         qCurSrv = IntPtr.Zero; qCurRtv = IntPtr.Zero; qCurTex = IntPtr.Zero;
                         coarseSrv = IntPtr.Zero; coarseRtv = IntPtr.Zero; coarseTex = IntPtr.Zero;
+                        coarseAltSrv = IntPtr.Zero; coarseAltRtv = IntPtr.Zero; coarseAltTex = IntPtr.Zero;
                         lumaPrevSrv = IntPtr.Zero; lumaPrevRtv = IntPtr.Zero; lumaPrevTex = IntPtr.Zero;
                         lumaCurSrv = IntPtr.Zero; lumaCurRtv = IntPtr.Zero; lumaCurTex = IntPtr.Zero;
 
@@ -834,6 +849,21 @@ namespace CalmeVan.DriveWard
                             status = "FAIL"; reason = "static-count textures"; break;
                         }
                         staticIdx = 0;
+                        // The prior motion field ping-pongs the same way at motion size.
+                        for (int pri = 0; pri < 2; pri++) {
+                            if (createTex(dev, ref motionDesc, IntPtr.Zero, out priorTex[pri]) < 0) {
+                                priorTex[pri] = IntPtr.Zero;
+                            } else {
+                                createRtv(dev, priorTex[pri], IntPtr.Zero, out priorRtv[pri]);
+                                createSrv(dev, priorTex[pri], ref motionSrvDesc, out priorSrv[pri]);
+                                Com.Fn<Com.ClearRtvFn>(ctx, 50)(ctx, priorRtv[pri], new float[4]);
+                            }
+                        }
+                        if (priorTex[0] == IntPtr.Zero || priorTex[1] == IntPtr.Zero) {
+                            Com.Release(frameTex); Com.Release(frame);
+                            status = "FAIL"; reason = "prior motion textures"; break;
+                        }
+                        priorIdx = 0;
 
                         // The quarter-size textures round up, so (1921 + 3) / 4 is 481. The coarse
                         // field is that size divided into blocks, again rounded up.
@@ -856,12 +886,14 @@ namespace CalmeVan.DriveWard
                         Tex2DDesc coarseDesc = new Tex2DDesc { Width = (uint)coarseW, Height = (uint)coarseH, MipLevels = 1, ArraySize = 1,
                             Format = 10, SampleCount = 1, SampleQuality = 0, Usage = 0,
                             BindFlags = 40, CPUAccessFlags = 0, MiscFlags = 0 };
-                        if (createTex(dev, ref coarseDesc, IntPtr.Zero, out coarseTex) < 0) {
+                        if (createTex(dev, ref coarseDesc, IntPtr.Zero, out coarseTex) < 0 || createTex(dev, ref coarseDesc, IntPtr.Zero, out coarseAltTex) < 0) {
                             Com.Release(frameTex); Com.Release(frame);
                             status = "FAIL"; reason = "coarse motion texture"; break;
                         }
                         createRtv(dev, coarseTex, IntPtr.Zero, out coarseRtv);
                         createSrv(dev, coarseTex, ref motionSrvDesc, out coarseSrv);
+                        createRtv(dev, coarseAltTex, IntPtr.Zero, out coarseAltRtv);
+                        createSrv(dev, coarseAltTex, ref motionSrvDesc, out coarseAltSrv);
 
                         Tex2DDesc lumaDesc = new Tex2DDesc { Width = frameDesc.Width, Height = frameDesc.Height, MipLevels = 1, ArraySize = 1,
                             Format = 54 /*R16_FLOAT*/, SampleCount = 1, SampleQuality = 0, Usage = 0,
@@ -1297,12 +1329,13 @@ namespace CalmeVan.DriveWard
                 prevSrv, prevTex, genSrv, genRtv, genTex,
                 motionSrv, motionRtv, motionTex, voteSrv, voteRtv, voteTex, vote2Srv, vote2Rtv, vote2Tex,
                 staticSrv[0], staticRtv[0], staticTex[0], staticSrv[1], staticRtv[1], staticTex[1],
+                priorSrv[0], priorRtv[0], priorTex[0], priorSrv[1], priorRtv[1], priorTex[1],
                 psStatic, staticBlob,
                 qPrevSrv, qPrevRtv, qPrevTex, qCurSrv, qCurRtv, qCurTex,
-                coarseSrv, coarseRtv, coarseTex,
+                coarseSrv, coarseRtv, coarseTex, coarseAltSrv, coarseAltRtv, coarseAltTex,
                 lumaPrevSrv, lumaPrevRtv, lumaPrevTex, lumaCurSrv, lumaCurRtv, lumaCurTex,
-                psMotion, psMotionFine, psMotionVote, psQuarter, psLuma, psSynth,
-                motionBlob, motionFineBlob, motionVoteBlob, quarterBlob, lumaBlob, synthBlob,
+                psMotion, psMotionFine, psMotionVote, psMotionAlt, psPrior, psQuarter, psLuma, psSynth,
+                motionBlob, motionFineBlob, motionVoteBlob, motionAltBlob, priorBlob, quarterBlob, lumaBlob, synthBlob,
                 overlaySrv, overlayTex, blendState, vsOverlay, psOverlay, overlayVsBlob, overlayPsBlob })
                 Com.Release(obj);
             overlayFont.Dispose();
@@ -1319,6 +1352,7 @@ namespace CalmeVan.DriveWard
             // Exit code 2 means a failure. A stop request, a finished duration or a closed source
             // returns 0.
             return status == "FAIL" ? 2 : 0;
+        }
         }
     }
 }
