@@ -62,6 +62,20 @@ uint32_t dw_release(dw_obj *o) {
     return (uint32_t)(left < 0 ? 0 : left);
 }
 
+int dw_iid_in(const GUID *riid, const GUID *const *list) {
+    for (; *list; list++)
+        if (dw_guid_eq(riid, *list)) return 1;
+    return 0;
+}
+
+HRESULT dw_query_one_face(dw_face *self, const GUID *riid, void **out, const GUID *const *iids) {
+    if (!out) return E_POINTER;
+    *out = NULL;
+    if (!riid) return E_INVALIDARG;
+    if (dw_guid_eq(riid, &IID_IUnknown_) || dw_iid_in(riid, iids)) return dw_give(self, out);
+    return E_NOINTERFACE;
+}
+
 HRESULT dw_give(dw_face *f, void **out) {
     if (!out) return E_POINTER;
     dw_addref(f->owner);

@@ -64,6 +64,10 @@ uint32_t dw_addref(dw_obj *o);
 uint32_t dw_release(dw_obj *o);
 /* Hands out face f with a new reference (QueryInterface's success path). */
 HRESULT dw_give(dw_face *f, void **out);
+/* 1 when riid is one of the NULL-terminated list. */
+int dw_iid_in(const GUID *riid, const GUID *const *list);
+/* QueryInterface for an object with one face that answers the listed interfaces and IUnknown. */
+HRESULT dw_query_one_face(dw_face *self, const GUID *riid, void **out, const GUID *const *iids);
 #define DW_OWNER(T, face) ((T *)((dw_face *)(face))->owner)
 
 /* ---- clock: one monotonic clock for QueryPerformanceCounter, GetTickCount64, frame times ---- */
@@ -87,6 +91,8 @@ void dw_sleep_until(int64_t qpc);
 int dw_window_live(void *hwnd);
 /* The client size of a live window; 0 when hwnd is no window. */
 int dw_window_client(void *hwnd, int *width, int *height);
+/* The cursor's position in hwnd's client coordinates; 1 when it lies over that client area. */
+int dw_cursor_over_client(void *hwnd, int *x, int *y);
 
 /* ---- D3D11 resources shared with capture (d3d11.c) ---- */
 typedef struct {
