@@ -21,13 +21,27 @@ namespace DriveWard.Tests
             Assert.Equal(new[] { 1920, 1080 }, Ints(start, "output_size"));
             Assert.Equal(144, start.GetProperty("refresh_hz").GetDouble());
             Assert.Equal("fsr1", start.GetProperty("mode").GetString());
+            // The monitor's peak is DXGI_OUTPUT_DESC1.MaxLuminance (270 nits on the stand-in).
+            Assert.Equal(270, start.GetProperty("output_max_nits").GetDouble());
+            Assert.False(start.GetProperty("hdr_path").GetBoolean());
             Assert.InRange(r.All("stats").Count(), 2, 5);
-            Assert.Equal(new[] { 640, 360 }, Ints(r.All("stats").Last(), "source_size"));
+            JsonElement last = r.All("stats").Last();
+            Assert.Equal(new[] { 640, 360 }, Ints(last, "source_size"));
+            JsonElement scanout = last.GetProperty("present_to_scanout_ms");
+            Assert.True(Long(scanout, "samples") > 0);
+            Assert.Equal(0, Long(scanout, "errors"));
             JsonElement finish = r.Finish;
             Assert.True(Long(finish, "captured") > 0);
             Assert.True(Long(finish, "presented") > 0);
             Assert.Equal("requested duration completed", finish.GetProperty("reason").GetString());
             Assert.Equal(0, r.ExitCode);
+
+            // --hdr=1 takes the FP16 scRGB path whatever the monitor reports.
+            Run hdr = Present("--seconds=1", "--hdr=1");
+            Assert.True(hdr.One("start").GetProperty("hdr_path").GetBoolean());
+            Assert.Equal(10, hdr.One("start").GetProperty("pixel_format").GetInt32());
+            Assert.True(hdr.One("start").GetProperty("scrgb_color_space_applied").GetBoolean());
+            Assert.True(Long(hdr.Finish, "presented") > 0);
         }
 
         [Theory]
@@ -41,6 +55,8 @@ namespace DriveWard.Tests
             Assert.True(Long(finish, "fg_pairs") > 0);
             Assert.True(Long(finish, "presented") > Long(finish, "captured"));
             Assert.Equal(16, r.One("start").GetProperty("fg_block_px").GetInt32());
+            // 144 Hz over a 60 fps game gives two frames a capture in either mode.
+            Assert.Equal(2, r.All("stats").Last().GetProperty("fg_multiplier_active").GetInt32());
             Assert.Equal(0, r.ExitCode);
         }
 
@@ -116,6 +132,11 @@ namespace DriveWard.Tests
                 "pair4_0_prev.png", "pair4_9_cur.png", "pair4_field_coarse.txt", "pair4_field_fine.txt", "pair4_field_vote.txt",
                 "pair4_field_vote2.txt", "pair4_gen1_of3.png", "pair4_gen2_of3.png" }, names);
             Assert.Equal(45, File.ReadAllLines(Path.Combine(dir, "pair3_field_vote2.txt")).Length);
+
+            // genonly presents the generated frames of each pair and not the real ones.
+            Run genOnly = Present("--seconds=1", "--fg=x2", "--fg-debug=genonly");
+            Assert.True(Long(genOnly.Finish, "generated_frames") > 10);
+            Assert.InRange(Long(genOnly.Finish, "presented") - Long(genOnly.Finish, "generated_frames"), 0, 3);
         }
 
         [Fact]
