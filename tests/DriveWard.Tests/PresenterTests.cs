@@ -170,6 +170,11 @@ namespace DriveWard.Tests
             Assert.Equal(800 - 640, resized[2] - original[2]);
             Assert.Equal(600 - 360, resized[3] - original[3]);
             Assert.True(r.Finish.GetProperty("window_restored").GetBoolean());
+
+            // A size below 320x240 turns resizing off.
+            JsonElement small = Present("--seconds=0.5", "--resize=300x200").One("start");
+            Assert.Equal(JsonValueKind.Null, small.GetProperty("resize_requested").ValueKind);
+            Assert.Equal(new[] { 640, 360 }, Ints(small, "source_size"));
         }
 
         [Theory]
