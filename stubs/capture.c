@@ -50,36 +50,11 @@ static int64_t game_frame_time(int64_t n) { return game_epoch + (n * DW_QPC_FREQ
 /* 8-bit sRGB to linear half floats, for R16G16B16A16_FLOAT frames (scRGB: 1.0 is SDR white). */
 static uint16_t srgb_to_half[256];
 
-static uint16_t half_of(float value) {
-    uint32_t bits;
-    memcpy(&bits, &value, sizeof bits);
-    uint16_t sign = (uint16_t)((bits >> 16) & 0x8000u);
-    uint32_t biased = (bits >> 23) & 0xFFu, mantissa = bits & 0x7FFFFFu;
-    if (biased == 0xFF) return sign | 0x7C00u | (mantissa ? 0x200u : 0u);
-    int exponent = (int)biased - 127 + 15;
-    if (exponent >= 31) return sign | 0x7C00u;
-    uint32_t half, rest, halfway;
-    if (exponent <= 0) {
-        if (exponent < -10) return sign;
-        mantissa |= 0x800000u;
-        int shift = 14 - exponent;
-        half = mantissa >> shift;
-        rest = mantissa & ((1u << shift) - 1);
-        halfway = 1u << (shift - 1);
-    } else {
-        half = ((uint32_t)exponent << 10) | (mantissa >> 13);
-        rest = mantissa & 0x1FFFu;
-        halfway = 0x1000u;
-    }
-    if (rest > halfway || (rest == halfway && (half & 1u))) half++;
-    return (uint16_t)(sign | half);
-}
-
 static void build_half_table(void) {
     for (int i = 0; i < 256; i++) {
         double c = i / 255.0;
         double linear = c <= 0.04045 ? c / 12.92 : pow((c + 0.055) / 1.055, 2.4);
-        srgb_to_half[i] = half_of((float)linear);
+        srgb_to_half[i] = dw_half_from_float((float)linear);
     }
 }
 

@@ -241,8 +241,7 @@ uint32_t dw_format_bytes(uint32_t format) {
     }
 }
 
-/* IEEE half from float, rounding to nearest even; NaN stays NaN, overflow becomes infinity. */
-static uint16_t half_from_float(float f) {
+uint16_t dw_half_from_float(float f) {
     uint32_t x;
     memcpy(&x, &f, 4);
     uint32_t sign = (x >> 16) & 0x8000u, exp = (x >> 23) & 0xffu, man = x & 0x7fffffu;
@@ -279,11 +278,11 @@ static uint32_t pack_texel(uint32_t format, const float rgba[4], uint8_t out[8])
         out[0] = unorm8(rgba[2]); out[1] = unorm8(rgba[1]); out[2] = unorm8(rgba[0]); out[3] = unorm8(rgba[3]);
         return 4;
     case DXGI_FORMAT_R16G16B16A16_FLOAT:
-        for (int i = 0; i < 4; i++) h[i] = half_from_float(rgba[i]);
+        for (int i = 0; i < 4; i++) h[i] = dw_half_from_float(rgba[i]);
         memcpy(out, h, 8);
         return 8;
     case DXGI_FORMAT_R16_FLOAT:
-        h[0] = half_from_float(rgba[0]);
+        h[0] = dw_half_from_float(rgba[0]);
         memcpy(out, h, 2);
         return 2;
     default:

@@ -103,6 +103,8 @@ typedef struct {
 #define DXGI_FORMAT_R8G8B8A8_UNORM 28
 #define DXGI_FORMAT_R16_FLOAT 54
 #define DXGI_FORMAT_B8G8R8A8_UNORM 87
+/* IEEE half from float, rounding to nearest even; NaN stays NaN, overflow becomes infinity. */
+uint16_t dw_half_from_float(float f);
 /* Bytes per texel of a format the stand-in stores, 0 for any other. */
 uint32_t dw_format_bytes(uint32_t format);
 /* The ID3D11Device face behind an IDXGIDevice face, with a new reference; NULL for anything else. */
