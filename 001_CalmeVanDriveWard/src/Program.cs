@@ -26,12 +26,13 @@ namespace CalmeVan.DriveWard {
         /// <summary>
         /// The shader's generator must stay bit-identical to SeedPattern plus the xorshift loop in
         /// RunOnce. Any change on one side alone makes every pass report mismatches. Threads with
-        /// an index at or beyond count exit early, because the last group may overhang the buffer.
+        /// an index at or beyond count exit early, because the last group or row may overhang the
+        /// buffer. A row is 65535 groups of 1024 threads, so i is tid.y * 67107840 + tid.x.
         /// </summary>
         private const string ShaderText =
             "RWStructuredBuffer<uint> B:register(u0);\n" +
             "cbuffer Params:register(b0){uint pattern;uint count;uint loops;uint pad;}\n" +
-            "[numthreads(1024,1,1)]void main(uint3 tid:SV_DispatchThreadID){uint i=tid.x;if(i>=count)return;uint v=(i*1664525u)^pattern^(i>>7);for(uint j=0;j<loops;j++){v^=v<<7;v^=v>>9;v^=v<<8;}B[i]=v;}\n";
+            "[numthreads(1024,1,1)]void main(uint3 tid:SV_DispatchThreadID){uint i=tid.y*67107840u+tid.x;if(i>=count)return;uint v=(i*1664525u)^pattern^(i>>7);for(uint j=0;j<loops;j++){v^=v<<7;v^=v>>9;v^=v<<8;}B[i]=v;}\n";
 
         /// <summary>
         /// Writes CRLF and flushes after every line, so a reading process sees each JSON event as
@@ -168,8 +169,10 @@ namespace CalmeVan.DriveWard {
                 Native.Fn<Native.CSSetShaderFn>(ctx, Native.SLOT_CTX_CSSETSHADER)(ctx, shader, IntPtr.Zero, 0);
                 Native.Fn<Native.CSSetConstantBuffersFn>(ctx, Native.SLOT_CTX_CSSETCONSTANTBUFFERS)(ctx, 0, 1, new[] { cb });
                 // Rounds up to whole 1024-thread groups. For example, 4,194,304 elements need 4096
-                // groups, and 1025 elements would need 2.
-                Native.Fn<Native.DispatchFn>(ctx, Native.SLOT_CTX_DISPATCH)(ctx, (qwords + 1023) / 1024, 1, 1);
+                // groups, and 1025 elements would need 2. Past 65535 groups, the D3D11 limit per
+                // dimension, they go in rows of 65535 that the shader indexes through tid.y.
+                uint groups = (qwords + 1023) / 1024;
+                Native.Fn<Native.DispatchFn>(ctx, Native.SLOT_CTX_DISPATCH)(ctx, Math.Min(groups, 65535u), (groups + 65534) / 65535, 1);
                 Native.Fn<Native.CopyResourceFn>(ctx, Native.SLOT_CTX_COPYRESOURCE)(ctx, stage, res);
                 Mapped m;
                 // Mapping for read waits for the copy, and so the dispatch, to finish before pData

@@ -363,26 +363,32 @@ namespace CalmeVan.DriveWard
                     copyRes.Invoke(ctx, stg, tex);
                     Com.Mapped m;
                     if (mapRes.Invoke(ctx, stg, 0, D3D11_MAP_READ, 0, out m) < 0) return;
-                    using (Bitmap bmp = new Bitmap(srcW, srcH, PixelFormat.Format24bppRgb))
+                    try
                     {
-                        BitmapData bd = bmp.LockBits(new Rectangle(0, 0, srcW, srcH), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
-                        // Half-float sources are 8 bytes per pixel. Each channel is divided by 3,
-                        // clamped to 0..1 and gamma-encoded with 1/2.2. Reading px[2-c] reverses
-                        // the channel order into the bitmap's B,G,R byte order. Other formats copy
-                        // the first three of every four bytes unchanged.
-                        for (int y = 0; y < srcH; y++) { byte* d = (byte*)bd.Scan0 + y * (long)bd.Stride; byte* s = (byte*)m.Data + y * (long)m.RowPitch; for (int x = 0; x < srcW; x++) { if (sourceFormatSeen == DXGI_R16G16B16A16_FLOAT) { ushort* px = (ushort*)(s + x * 8); for (int c = 0; c < 3; c++) { float v = HalfToFloat(px[2 - c]) / 3f; v = v < 0 ? 0 : (v > 1 ? 1 : v); d[x * 3 + c] = (byte)(Math.Pow(v, 1.0 / 2.2) * 255); } } else { d[x * 3 + 0] = s[x * 4 + 0]; d[x * 3 + 1] = s[x * 4 + 1]; d[x * 3 + 2] = s[x * 4 + 2]; } } }
-                        bmp.UnlockBits(bd);
-                        bmp.Save(Path.Combine(dir, name), ImageFormat.Png);
+                        using (Bitmap bmp = new Bitmap(srcW, srcH, PixelFormat.Format24bppRgb))
+                        {
+                            BitmapData bd = bmp.LockBits(new Rectangle(0, 0, srcW, srcH), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+                            // Half-float sources are 8 bytes per pixel. Each channel is divided by 3,
+                            // clamped to 0..1 and gamma-encoded with 1/2.2. Reading px[2-c] reverses
+                            // the channel order into the bitmap's B,G,R byte order. Other formats copy
+                            // the first three of every four bytes unchanged.
+                            for (int y = 0; y < srcH; y++) { byte* d = (byte*)bd.Scan0 + y * (long)bd.Stride; byte* s = (byte*)m.Data + y * (long)m.RowPitch; for (int x = 0; x < srcW; x++) { if (sourceFormatSeen == DXGI_R16G16B16A16_FLOAT) { ushort* px = (ushort*)(s + x * 8); for (int c = 0; c < 3; c++) { float v = HalfToFloat(px[2 - c]) / 3f; v = v < 0 ? 0 : (v > 1 ? 1 : v); d[x * 3 + c] = (byte)(Math.Pow(v, 1.0 / 2.2) * 255); } } else { d[x * 3 + 0] = s[x * 4 + 0]; d[x * 3 + 1] = s[x * 4 + 1]; d[x * 3 + 2] = s[x * 4 + 2]; } } }
+                            bmp.UnlockBits(bd);
+                            bmp.Save(Path.Combine(dir, name), ImageFormat.Png);
+                        }
                     }
-                    unmapRes.Invoke(ctx, stg, 0);
+                    finally { unmapRes.Invoke(ctx, stg, 0); }
                 };
-                // The "_0_" and "_9_" prefixes make the files sort as prev, generated, cur.
-                save(prevTex, "pair" + pairNo + "_0_prev.png");
-                // Each runSynth overwrites genTex, so it is saved before the next phase. With mult
-                // = 4 the phases are 0.25, 0.5 and 0.75.
-                for (int k = 1; k < mult; k++) { runSynth((float)k / mult); save(genTex, "pair" + pairNo + "_gen" + k + "_of" + mult + ".png"); }
-                save(srcTex, "pair" + pairNo + "_9_cur.png");
-                Com.Release(stg);
+                try
+                {
+                    // The "_0_" and "_9_" prefixes make the files sort as prev, generated, cur.
+                    save(prevTex, "pair" + pairNo + "_0_prev.png");
+                    // Each runSynth overwrites genTex, so it is saved before the next phase. With mult
+                    // = 4 the phases are 0.25, 0.5 and 0.75.
+                    for (int k = 1; k < mult; k++) { runSynth((float)k / mult); save(genTex, "pair" + pairNo + "_gen" + k + "_of" + mult + ".png"); }
+                    save(srcTex, "pair" + pairNo + "_9_cur.png");
+                }
+                finally { Com.Release(stg); }
                 {
                     Object[][] fs = new Object[][] { new Object[] { "coarse", coarseTex, coarseW, coarseH }, new Object[] { "fine", motionTex, motionW, motionH }, new Object[] { "vote", voteTex, motionW, motionH }, new Object[] { "vote2", vote2Tex, motionW, motionH } };
                     for (int q = 0; q < fs.Length; q++)
@@ -392,20 +398,23 @@ namespace CalmeVan.DriveWard
                         IntPtr fieldStg;
                         if (Com.Fn<Com.CreateTexture2DFn>(dev, Com.CreateTexture2D).Invoke(dev, ref dd, IntPtr.Zero, out fieldStg) >= 0)
                         {
-                            copyRes.Invoke(ctx, fieldStg, tex);
-                            Com.Mapped om;
-                            if (mapRes.Invoke(ctx, fieldStg, 0, 1 /*READ*/, 0, out om) >= 0)
+                            try
                             {
-                                StringBuilder sb = new StringBuilder();
-                                // One line per field row, with tab-separated texels. Each texel is
-                                // written as dx,dy with no decimals, then the last two channels
-                                // with two decimals, using invariant culture so decimal points
-                                // stay dots.
-                                for (int y = 0; y < th; y++) { ushort* r2 = (ushort*)((byte*)om.Data + y * (long)om.RowPitch); for (int x = 0; x < tw; x++) { if (x > 0) sb.Append('\t'); sb.Append(HalfToFloat(r2[x * 4]).ToString("F0", CultureInfo.InvariantCulture)).Append(',').Append(HalfToFloat(r2[x * 4 + 1]).ToString("F0", CultureInfo.InvariantCulture)).Append(',').Append(HalfToFloat(r2[x * 4 + 2]).ToString("F2", CultureInfo.InvariantCulture)).Append(',').Append(HalfToFloat(r2[x * 4 + 3]).ToString("F2", CultureInfo.InvariantCulture)); } sb.Append("\r\n"); }
-                                unmapRes.Invoke(ctx, fieldStg, 0);
-                                File.WriteAllText(Path.Combine(dir, "pair" + pairNo + "_field_" + nm + ".txt"), sb.ToString());
+                                copyRes.Invoke(ctx, fieldStg, tex);
+                                Com.Mapped om;
+                                if (mapRes.Invoke(ctx, fieldStg, 0, 1 /*READ*/, 0, out om) >= 0)
+                                {
+                                    StringBuilder sb = new StringBuilder();
+                                    // One line per field row, with tab-separated texels. Each texel is
+                                    // written as dx,dy with no decimals, then the last two channels
+                                    // with two decimals, using invariant culture so decimal points
+                                    // stay dots.
+                                    for (int y = 0; y < th; y++) { ushort* r2 = (ushort*)((byte*)om.Data + y * (long)om.RowPitch); for (int x = 0; x < tw; x++) { if (x > 0) sb.Append('\t'); sb.Append(HalfToFloat(r2[x * 4]).ToString("F0", CultureInfo.InvariantCulture)).Append(',').Append(HalfToFloat(r2[x * 4 + 1]).ToString("F0", CultureInfo.InvariantCulture)).Append(',').Append(HalfToFloat(r2[x * 4 + 2]).ToString("F2", CultureInfo.InvariantCulture)).Append(',').Append(HalfToFloat(r2[x * 4 + 3]).ToString("F2", CultureInfo.InvariantCulture)); } sb.Append("\r\n"); }
+                                    unmapRes.Invoke(ctx, fieldStg, 0);
+                                    File.WriteAllText(Path.Combine(dir, "pair" + pairNo + "_field_" + nm + ".txt"), sb.ToString());
+                                }
                             }
-                            Com.Release(fieldStg);
+                            finally { Com.Release(fieldStg); }
                         }
                     }
                 }

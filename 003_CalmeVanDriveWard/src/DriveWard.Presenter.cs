@@ -74,7 +74,7 @@ namespace CalmeVan.DriveWard
                 try { traceW = new StreamWriter(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dw_trace.jsonl"), false); } catch (Exception) { traceW = null; }
             }
             double fgHeadroom = 0.8;
-            double.TryParse(Arg(args, "fg-adaptive-headroom", "0.8"), NumberStyles.Float, CultureInfo.InvariantCulture, out fgHeadroom);
+            if (!double.TryParse(Arg(args, "fg-adaptive-headroom", "0.8"), NumberStyles.Float, CultureInfo.InvariantCulture, out fgHeadroom)) fgHeadroom = 0.8;
             // Adaptive headroom is clamped to 0.30..0.95 of the capture gap.
             fgHeadroom = Math.Max(0.30, Math.Min(0.95, fgHeadroom));
             overlayOn = Arg(args, "overlay", "0") == "1";
@@ -90,11 +90,12 @@ namespace CalmeVan.DriveWard
             bool cursorCapture = Arg(args, "cursor", "0") == "1";
             double seconds = 0.0;
             double.TryParse(Arg(args, "seconds", "0"), NumberStyles.Float, CultureInfo.InvariantCulture, out seconds);
-            int statsEvery = int.Parse(Arg(args, "stats-every-ms", "1000"));
+            int statsEvery;
+            if (!int.TryParse(Arg(args, "stats-every-ms", "1000"), out statsEvery)) statsEvery = 1000;
             bool clickThrough = Arg(args, "click-through", "1") != "0";
             stdinControlled = Arg(args, "stdin", "0") == "1";
             int minUpdateUsArg = 1000;
-            int.TryParse(Arg(args, "min-update-us", "1000"), out minUpdateUsArg);
+            if (!int.TryParse(Arg(args, "min-update-us", "1000"), out minUpdateUsArg)) minUpdateUsArg = 1000;
             if (minUpdateUsArg < 0) minUpdateUsArg = 0;
             Win.SetProcessDPIAware();
             // Optionally resize the target window so its client area has the
@@ -775,6 +776,10 @@ namespace CalmeVan.DriveWard
                         coarseAltSrv = IntPtr.Zero; coarseAltRtv = IntPtr.Zero; coarseAltTex = IntPtr.Zero;
                         lumaPrevSrv = IntPtr.Zero; lumaPrevRtv = IntPtr.Zero; lumaPrevTex = IntPtr.Zero;
                         lumaCurSrv = IntPtr.Zero; lumaCurRtv = IntPtr.Zero; lumaCurTex = IntPtr.Zero;
+                        staticSrv[0] = IntPtr.Zero; staticRtv[0] = IntPtr.Zero; staticTex[0] = IntPtr.Zero;
+                        staticSrv[1] = IntPtr.Zero; staticRtv[1] = IntPtr.Zero; staticTex[1] = IntPtr.Zero;
+                        priorSrv[0] = IntPtr.Zero; priorRtv[0] = IntPtr.Zero; priorTex[0] = IntPtr.Zero;
+                        priorSrv[1] = IntPtr.Zero; priorRtv[1] = IntPtr.Zero; priorTex[1] = IntPtr.Zero;
 
                         Tex2DDesc srcDesc = new Tex2DDesc { Width = frameDesc.Width, Height = frameDesc.Height, MipLevels = 1, ArraySize = 1,
                             Format = frameDesc.Format, SampleCount = 1, SampleQuality = 0, Usage = 0,
